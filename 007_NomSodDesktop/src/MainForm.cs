@@ -33,6 +33,9 @@ namespace NomSodDesktop
         private string currentProfileName = "";
         private bool isClosingToTray = true; // False once the user explicitly chooses Exit
 
+        // Base address of every hub request and page: NOMSOD_HUB_URL where set, else the public hub.
+        private static readonly string hubUrl = (Environment.GetEnvironmentVariable("NOMSOD_HUB_URL") ?? "https://hub.example").TrimEnd('/');
+
         public MainForm()
         {
             currentMachineName = Environment.MachineName;
@@ -290,7 +293,7 @@ namespace NomSodDesktop
         {
             try
             {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://hub.example/api/profiles");
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(hubUrl + "/api/profiles");
                 req.Timeout = 3000;
                 using (HttpWebResponse res = (HttpWebResponse)req.GetResponse())
                 using (StreamReader reader = new StreamReader(res.GetResponseStream()))
@@ -379,7 +382,7 @@ namespace NomSodDesktop
             string profilesList = "";
             try
             {
-                HttpWebRequest reqList = (HttpWebRequest)WebRequest.Create("https://hub.example/api/profiles");
+                HttpWebRequest reqList = (HttpWebRequest)WebRequest.Create(hubUrl + "/api/profiles");
                 reqList.Timeout = 3000;
                 using (HttpWebResponse resList = (HttpWebResponse)reqList.GetResponse())
                 using (StreamReader reader = new StreamReader(resList.GetResponseStream()))
@@ -422,7 +425,7 @@ namespace NomSodDesktop
                 // or backslash they contain changes the body's structure.
                 string json = "{\"token\":\"" + token.Trim() + "\",\"deviceId\":\"" + currentMachineName + "\",\"deviceName\":\"" + currentMachineName + "\"}";
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(json);
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://hub.example/api/pair-by-token");
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(hubUrl + "/api/pair-by-token");
                 req.Method = "POST";
                 req.ContentType = "application/json";
                 req.ContentLength = data.Length;
@@ -499,10 +502,8 @@ namespace NomSodDesktop
                 if (File.Exists(configFile))
                 {
                     string json = File.ReadAllText(configFile);
-                    // SaveConfig writes "isPaired": true with a space after the colon, so this
-                    // exact text never matches a file written by SaveConfig. After a restart,
-                    // isPaired therefore stays false even when the saved file says true.
-                    if (json.Contains("\"isPaired\":true")) isPaired = true;
+                    // Matches SaveConfig's "isPaired": true, written with a space after the colon.
+                    if (json.Contains("\"isPaired\": true")) isPaired = true;
                     if (json.Contains("\"profileName\":"))
                     {
                         // 14 is the length of "profileName": and of "profileSlug":, so both
@@ -580,7 +581,7 @@ namespace NomSodDesktop
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(json);
                     // No timeout is set, so this call uses the default HttpWebRequest timeout
                     // while blocking the UI thread.
-                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://hub.example/api/profiles/" + Uri.EscapeDataString(currentProfileSlug) + "/rename");
+                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create(hubUrl + "/api/profiles/" + Uri.EscapeDataString(currentProfileSlug) + "/rename");
                     req.Method = "POST"; req.ContentType = "application/json"; req.ContentLength = data.Length;
                     using (Stream stream = req.GetRequestStream()) stream.Write(data, 0, data.Length);
                     using (HttpWebResponse res = (HttpWebResponse)req.GetResponse()) { }
@@ -602,7 +603,7 @@ namespace NomSodDesktop
             {
                 try
                 {
-                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://hub.example/api/profiles/" + Uri.EscapeDataString(currentProfileSlug) + "/unlink");
+                    HttpWebRequest req = (HttpWebRequest)WebRequest.Create(hubUrl + "/api/profiles/" + Uri.EscapeDataString(currentProfileSlug) + "/unlink");
                     req.Method = "POST";
                     using (HttpWebResponse res = (HttpWebResponse)req.GetResponse()) { }
                 }
@@ -619,7 +620,7 @@ namespace NomSodDesktop
         {
             try
             {
-                ProcessStartInfo psi = new ProcessStartInfo { FileName = "https://hub.example/web/profiles", UseShellExecute = true };
+                ProcessStartInfo psi = new ProcessStartInfo { FileName = hubUrl + "/web/profiles", UseShellExecute = true };
                 Process.Start(psi);
             }
             catch {}

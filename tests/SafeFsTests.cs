@@ -1,0 +1,8 @@
+using SybeTix.SafeFs.Win32;
+using Xunit;
+
+public class SafeFsTests
+{
+    [Fact]
+    public void X() { Assert.True(true); }
+}
