@@ -1,5 +1,9 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using SybeTix.ConfirmationUi.Win32;
 using Xunit;
 
@@ -54,6 +58,91 @@ public class ConfirmationUiTests
     {
         string output;
         Assert.Equal(0, ProgramRun.Run(Exe, "--self-test", new byte[0], out output));
+    }
+
+    /// <summary>
+    /// The protocol context as Program.Main joins it, writing to a StringWriter with its windows
+    /// built but not shown.
+    /// </summary>
+    private sealed class Context : IDisposable
+    {
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        internal readonly StringWriter Output = new StringWriter();
+        private readonly ProtocolContext context;
+
+        internal Context()
+        {
+            context = (ProtocolContext)Activator.CreateInstance(typeof(ProtocolContext), Private, null, new object[] { Output, false, true }, null);
+        }
+
+        internal void Send(string line)
+        {
+            typeof(ProtocolContext).GetMethod("ProcessCommand", Private).Invoke(context, new object[] { Parse(line) });
+        }
+
+        internal void Call(string method)
+        {
+            typeof(ProtocolContext).GetMethod(method, Private).Invoke(context, null);
+        }
+
+        internal ConfirmationForm CurrentForm
+        {
+            get { return (ConfirmationForm)typeof(ProtocolContext).GetField("_currentForm", Private).GetValue(context); }
+        }
+
+        internal string[] Lines { get { return ProgramRun.Lines(Output.ToString()); } }
+
+        public void Dispose()
+        {
+            context.Dispose();
+        }
+    }
+
+    private static string Decision(string decision, string operation, string digest)
+    {
+        return "{\"decision\":\"" + decision + "\",\"operationId\":\"" + operation + "\",\"proposalSha256\":\"" + digest + "\",\"schemaVersion\":1,\"type\":\"decision\"}";
+    }
+
+    [Fact]
+    public void EachWindowDecidesOnceThenTheNextActionShows()
+    {
+        string secondOperation = "11234567-89ab-4def-8abc-0123456789ab";
+        string secondDigest = new string('c', 64);
+        using (Context context = new Context())
+        {
+            context.Send(Init);
+            context.Send(Publish);
+            context.Send(Publish.Replace(Operation, secondOperation).Replace(Digest, secondDigest));
+            ConfirmationForm first = context.CurrentForm;
+            first.TestAllowOnce();
+            ConfirmationForm second = context.CurrentForm;
+            Assert.NotSame(first, second);
+            Assert.True(second.TestWindowClose());
+            second.TestDeny();
+            Assert.Null(context.CurrentForm);
+            string[] lines = context.Lines;
+            Assert.Equal(5, lines.Length);
+            Assert.Equal(Decision("allow_once", Operation, Digest), lines[3]);
+            Assert.Equal(Decision("deny", secondOperation, secondDigest), lines[4]);
+        }
+    }
+
+    [Fact]
+    public void ExpiredActionIsFencedWithoutADecision()
+    {
+        using (Context context = new Context())
+        {
+            context.Send(Init);
+            long expiresAt = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds + 1000;
+            context.Send(Publish.Replace("4102444800000", expiresAt.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            ConfirmationForm form = context.CurrentForm;
+            Thread.Sleep(1100);
+            context.Call("FenceExpiredActions");
+            Assert.Null(context.CurrentForm);
+            form.TestAllowOnce();
+            context.Send(Retract);
+            Assert.Equal(new[] { Pair("published"), Pair("retracted") }, context.Lines.Skip(1));
+        }
     }
 
     private static WireCommand Parse(string line)

@@ -99,8 +99,8 @@ namespace SybeTix.ConfirmationUi.Win32 {
 
         /// <summary>
         /// The tool picks the key set, as it picks the window layout: start_process_preset takes
-        /// the process-preset keys, every other tool the file-change keys, where changeId,
-        /// expectedOldSha256 and patchSha256 may be null for tools that have none.
+        /// the process-preset keys, every other tool the file-change keys, where the digests and
+        /// changeId, which the window shows only for the tools that have them, may be null.
         /// </summary>
         private static Presentation ReadPresentation(Dictionary<string, object> value) {
             if (Text(value, "tool") == "start_process_preset") {
@@ -121,7 +121,7 @@ namespace SybeTix.ConfirmationUi.Win32 {
             ExpectKeys(value, 16);
             return new Presentation(
                 Integer(value, "bytes"), OptionalText(value, "changeId"), Text(value, "connectionId"),
-                Text(value, "contentSha256"), Text(value, "effect"), OptionalText(value, "expectedOldSha256"),
+                OptionalText(value, "contentSha256"), Text(value, "effect"), OptionalText(value, "expectedOldSha256"),
                 Text(value, "expectedState"), Integer(value, "hunkCount"), Text(value, "operationId"),
                 OptionalText(value, "patchSha256"), Text(value, "profileId"), Integer(value, "profileRevision"),
                 Text(value, "relativePath"), Boolean(value, "reversible"), Text(value, "rootId"),
