@@ -12,4 +12,4 @@ mono "$stubs/NomSodHub/bin/Debug/net48/NomSodHub.exe" "$port" "${1:-test}" &
 hub=$!
 trap 'kill $hub' EXIT
 sleep 1
-PATH="$stubs/NomSodBridge:$PATH" NOMSOD_HUB_URL="http://127.0.0.1:$port" MONO_IOMAP=all mono "$client/NomSodDesktop.exe"
+PATH="$stubs/NomSodBridge:$PATH" NOMSOD_HUB_URL="http://127.0.0.1:$port" mono "$client/NomSodDesktop.exe"

@@ -53,7 +53,7 @@ namespace NomSodHub
                 string type = "application/json";
                 try
                 {
-                    lock (Profiles) body = Handle(context.Request, ref status, ref type);
+                    body = Handle(context.Request, ref status, ref type);
                 }
                 catch (Exception error)
                 {
