@@ -69,7 +69,7 @@ namespace SybeTix.ProcessRunner.Win32
     {
         private readonly object gate = new object();
         private readonly TextWriter writer;
-        private readonly string taskId;
+        private readonly string quotedTaskId;
         private readonly Dictionary<string, long> remaining = new Dictionary<string, long>();
         private readonly ManualResetEvent limitReached = new ManualResetEvent(false);
         private long totalRemaining;
@@ -79,7 +79,7 @@ namespace SybeTix.ProcessRunner.Win32
             long maxStdoutBytes, long maxStderrBytes, long maxTotalOutputBytes)
         {
             writer = selectedWriter;
-            taskId = selectedTaskId;
+            quotedTaskId = Program.Quote(selectedTaskId);
             remaining["stdout"] = maxStdoutBytes;
             remaining["stderr"] = maxStderrBytes;
             totalRemaining = maxTotalOutputBytes;
@@ -99,7 +99,7 @@ namespace SybeTix.ProcessRunner.Win32
                     totalRemaining -= allowed;
                     writer.WriteLine("{\"data\":\"" + Convert.ToBase64String(buffer, 0, allowed) +
                         "\",\"stream\":" + Program.Quote(stream) + ",\"taskId\":" +
-                        Program.Quote(taskId) + ",\"type\":\"output\"}");
+                        quotedTaskId + ",\"type\":\"output\"}");
                 }
                 if (allowed < count)
                 {

@@ -26,6 +26,7 @@ namespace SybeTix.ProcessRunner.Win32
         private const int MaximumLineBytes = 64 * 1024;
         private const int MaximumOutputFrameBytes = 4096;
         private const int RequestKeyCount = 14;
+        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
         private static int Main(string[] args)
         {
@@ -57,7 +58,7 @@ namespace SybeTix.ProcessRunner.Win32
                 int wallTimeoutMs = (int)RequiredNumber(request, "wallTimeoutMs", int.MaxValue);
                 int maxProcesses = (int)RequiredNumber(request, "maxProcesses", int.MaxValue);
                 long jobMemoryBytes = RequiredNumber(request, "jobMemoryBytes", long.MaxValue);
-                BoundedOutput limits = new BoundedOutput(writer, taskId,
+                output = new BoundedOutput(writer, taskId,
                     RequiredNumber(request, "maxStdoutBytes", long.MaxValue),
                     RequiredNumber(request, "maxStderrBytes", long.MaxValue),
                     RequiredNumber(request, "maxTotalOutputBytes", long.MaxValue));
@@ -84,7 +85,6 @@ namespace SybeTix.ProcessRunner.Win32
                     task.Start(executable.FullPath, arguments, cwd.FullPath, environment,
                         maxProcesses, jobMemoryBytes, root, cwd, executable);
                     failure = "RUN_FAILED";
-                    output = limits;
                     task.StartOutput(output, MaximumOutputFrameBytes);
                     ControlReader control = new ControlReader(reader, serializer, taskId);
                     control.Start();
@@ -231,7 +231,7 @@ namespace SybeTix.ProcessRunner.Win32
 
         internal static string Quote(string value)
         {
-            return new JavaScriptSerializer().Serialize(value);
+            return Json.Serialize(value);
         }
     }
 }

@@ -147,6 +147,7 @@ namespace System.Security.Cryptography
             ExportPolicy = (CngExportPolicies)int.Parse(Value(lines, "exportPolicy"), CultureInfo.InvariantCulture);
             KeyUsage = (CngKeyUsages)int.Parse(Value(lines, "usage"), CultureInfo.InvariantCulture);
             PrivateKey = new ECPrivateKeyParameters(new BigInteger(Value(lines, "d"), 16), Domain);
+            PublicKey = new ECPublicKeyParameters(Domain.G.Multiply(PrivateKey.D).Normalize(), Domain);
         }
 
         internal CngAlgorithm Algorithm { get; private set; }
@@ -156,6 +157,7 @@ namespace System.Security.Cryptography
         internal CngExportPolicies ExportPolicy { get; private set; }
         internal CngKeyUsages KeyUsage { get; private set; }
         internal ECPrivateKeyParameters PrivateKey { get; private set; }
+        internal ECPublicKeyParameters PublicKey { get; private set; }
 
         internal static CngKey Create(CngAlgorithm algorithm, string keyName, CngKeyCreationParameters parameters)
         {
@@ -211,9 +213,8 @@ namespace System.Security.Cryptography
 
         internal byte[] Export(CngKeyBlobFormat format)
         {
-            Org.BouncyCastle.Math.EC.ECPoint point = Domain.G.Multiply(PrivateKey.D).Normalize();
-            byte[] x = BigIntegers.AsUnsignedByteArray(32, point.AffineXCoord.ToBigInteger());
-            byte[] y = BigIntegers.AsUnsignedByteArray(32, point.AffineYCoord.ToBigInteger());
+            byte[] x = BigIntegers.AsUnsignedByteArray(32, PublicKey.Q.AffineXCoord.ToBigInteger());
+            byte[] y = BigIntegers.AsUnsignedByteArray(32, PublicKey.Q.AffineYCoord.ToBigInteger());
             if (format == CngKeyBlobFormat.EccPublicBlob)
             {
                 return Blob(EccPublicMagic, x, y, new byte[0]);
@@ -303,7 +304,7 @@ namespace System.Security.Cryptography
                 return false;
             }
             ECDsaSigner verifier = new ECDsaSigner();
-            verifier.Init(false, new ECPublicKeyParameters(key.PrivateKey.Parameters.G.Multiply(key.PrivateKey.D), key.PrivateKey.Parameters));
+            verifier.Init(false, key.PublicKey);
             return verifier.VerifySignature(hash, new BigInteger(1, signature, 0, 32), new BigInteger(1, signature, 32, 32));
         }
 
