@@ -40,7 +40,7 @@ public class ProcessRunnerTests
     }
 
     [Fact]
-    public void SoundRequestReachesTheNativeStartAndEndsWithItsErrorLine()
+    public void RequestPassingThePortableChecksEndsWithPlatformUnsupported()
     {
         string executable;
         string root = MakeRoot(out executable);

@@ -366,8 +366,6 @@ namespace SybeTix.ProcessRunner.Win32
                 0x00000008 |  // JOB_OBJECT_LIMIT_ACTIVE_PROCESS
                 0x00000200 |  // JOB_OBJECT_LIMIT_JOB_MEMORY
                 0x00002000;   // JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE
-            // maxProcesses is cast without a check; a negative value would become a very large
-            // limit.
             information.BasicLimitInformation.ActiveProcessLimit =
                 (uint)maxProcesses;
             information.JobMemoryLimit = new UIntPtr((ulong)memoryBytes);

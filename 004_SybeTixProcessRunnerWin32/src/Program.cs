@@ -111,6 +111,13 @@ namespace SybeTix.ProcessRunner.Win32
                         }
                     }
                     bool complete = task.JoinOutput();
+                    // A limit reached as the child exited, or while its pipes drained, still cut
+                    // the output, whichever handle was signalled first.
+                    if (output.LimitReached.WaitOne(0))
+                    {
+                        reason = "output_limit";
+                        complete = false;
+                    }
                     task.KillRemainingTree(1);
                     output.Finish("{\"exitCode\":" + (exitCode.HasValue ?
                         exitCode.Value.ToString(CultureInfo.InvariantCulture) : "null") +

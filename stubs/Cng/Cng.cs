@@ -22,44 +22,31 @@ namespace System.Security.Cryptography
     internal enum CngExportPolicies
     {
         None = 0,
-        AllowExport = 1,
-        AllowPlaintextExport = 2,
-        AllowArchiving = 4,
-        AllowPlaintextArchiving = 8
+        AllowPlaintextExport = 2
     }
 
     [Flags]
     internal enum CngKeyCreationOptions
     {
         None = 0,
-        MachineKey = 0x20,
-        OverwriteExistingKey = 0x80
+        MachineKey = 0x20
     }
 
     [Flags]
     internal enum CngKeyUsages
     {
-        None = 0,
-        Decryption = 1,
-        Signing = 2,
-        KeyAgreement = 4,
-        AllUsages = 0xffffff
+        Signing = 2
     }
 
     [Flags]
     internal enum CngUIProtectionLevels
     {
-        None = 0,
-        ProtectKey = 1,
-        ForceHighProtection = 2
+        None = 0
     }
 
     [Flags]
     internal enum CngKeyOpenOptions
     {
-        None = 0,
-        UserKey = 0,
-        MachineKey = 0x20,
         Silent = 0x40
     }
 
@@ -90,36 +77,25 @@ namespace System.Security.Cryptography
 
     internal sealed class CngKeyBlobFormat
     {
-        internal static readonly CngKeyBlobFormat EccPublicBlob = new CngKeyBlobFormat("ECCPUBLICBLOB");
-        internal static readonly CngKeyBlobFormat EccPrivateBlob = new CngKeyBlobFormat("ECCPRIVATEBLOB");
-        internal static readonly CngKeyBlobFormat Pkcs8PrivateBlob = new CngKeyBlobFormat("PKCS8_PRIVATEKEY");
-
-        private CngKeyBlobFormat(string format)
-        {
-            Format = format;
-        }
-
-        internal string Format { get; private set; }
+        internal static readonly CngKeyBlobFormat EccPublicBlob = new CngKeyBlobFormat();
+        internal static readonly CngKeyBlobFormat EccPrivateBlob = new CngKeyBlobFormat();
+        internal static readonly CngKeyBlobFormat Pkcs8PrivateBlob = new CngKeyBlobFormat();
     }
 
     internal sealed class CngUIPolicy
     {
+        // The store shows no UI, so the policy is taken and not kept.
         internal CngUIPolicy(CngUIProtectionLevels protectionLevel, string friendlyName)
         {
-            ProtectionLevel = protectionLevel;
-            FriendlyName = friendlyName;
         }
-
-        internal CngUIProtectionLevels ProtectionLevel { get; private set; }
-        internal string FriendlyName { get; private set; }
     }
 
     internal sealed class CngKeyCreationParameters
     {
-        internal CngProvider Provider = CngProvider.MicrosoftSoftwareKeyStorageProvider;
+        internal CngProvider Provider;
         internal CngExportPolicies ExportPolicy;
         internal CngKeyCreationOptions KeyCreationOptions;
-        internal CngKeyUsages KeyUsage = CngKeyUsages.AllUsages;
+        internal CngKeyUsages KeyUsage;
         internal CngUIPolicy UIPolicy;
     }
 

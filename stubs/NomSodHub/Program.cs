@@ -4,6 +4,7 @@
 // Usage: NomSodHub.exe <port> <profile name> [<profile name> ...]
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -61,11 +62,19 @@ namespace NomSodHub
                     body = Error(error.Message);
                 }
                 byte[] data = Encoding.UTF8.GetBytes(body);
-                context.Response.StatusCode = status;
-                context.Response.ContentType = type + "; charset=utf-8";
-                context.Response.ContentLength64 = data.Length;
-                context.Response.OutputStream.Write(data, 0, data.Length);
-                context.Response.Close();
+                try
+                {
+                    context.Response.StatusCode = status;
+                    context.Response.ContentType = type + "; charset=utf-8";
+                    context.Response.ContentLength64 = data.Length;
+                    context.Response.OutputStream.Write(data, 0, data.Length);
+                    context.Response.Close();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Mono's listener has already answered this request itself: a POST with no
+                    // Content-Length (the client's unlink) gets 411, though it is still handled.
+                }
             }
         }
 
@@ -78,7 +87,7 @@ namespace NomSodHub
                 List<string> entries = new List<string>();
                 foreach (Profile profile in Profiles)
                 {
-                    entries.Add("{\"isPaired\":" + (profile.DeviceId != null ? "true" : "false") + ",\"name\":" + Json.Serialize(profile.Name) + ",\"slug\":" + Json.Serialize(profile.Slug) + "}");
+                    entries.Add("{\"isPaired\":" + (profile.DeviceId != null ? "true" : "false") + ",\"name\":" + Quote(profile.Name) + ",\"slug\":" + Quote(profile.Slug) + "}");
                 }
                 return "{\"profiles\":[" + string.Join(",", entries) + "]}";
             }
@@ -120,13 +129,14 @@ namespace NomSodHub
                     return Error("Profile '" + profile.Name + "' is linked to another device.");
                 }
                 profile.DeviceId = deviceId;
-                return "{\"ok\":true,\"profile\":{\"name\":" + Json.Serialize(profile.Name) + ",\"slug\":" + Json.Serialize(profile.Slug) + "}}";
+                return "{\"ok\":true,\"profile\":{\"name\":" + Quote(profile.Name) + ",\"slug\":" + Quote(profile.Slug) + "}}";
             }
             Profile target = parts.Length == 4 && parts[0] == "api" && parts[1] == "profiles" ? Profiles.Find(p => p.Slug == Uri.UnescapeDataString(parts[2])) : null;
             if (target != null && parts[3] == "rename")
             {
-                target.Name = Text(input, "name").Trim();
-                if (target.Name.Length == 0) throw new ArgumentException("A name is required.");
+                string name = Text(input, "name").Trim();
+                if (name.Length == 0) throw new ArgumentException("A name is required.");
+                target.Name = name;
                 return "{\"ok\":true}";
             }
             if (target != null && parts[3] == "unlink")
@@ -147,7 +157,21 @@ namespace NomSodHub
 
         private static string Error(string message)
         {
-            return "{\"error\":" + Json.Serialize(message) + "}";
+            return "{\"error\":" + Quote(message) + "}";
+        }
+
+        // The client reads a string as the raw text between its quotes, so only what JSON requires
+        // is escaped.
+        private static string Quote(string text)
+        {
+            StringBuilder quoted = new StringBuilder("\"");
+            foreach (char c in text)
+            {
+                if (c == '"' || c == '\\') quoted.Append('\\').Append(c);
+                else if (c < ' ') quoted.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture));
+                else quoted.Append(c);
+            }
+            return quoted.Append('"').ToString();
         }
 
         private static string Slug(string name)
