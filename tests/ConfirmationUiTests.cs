@@ -145,6 +145,27 @@ public class ConfirmationUiTests
         }
     }
 
+    [Fact]
+    public void OperationEvictedFromTheRetiredListShowsAndDecidesWhenPublishedAgain()
+    {
+        using (Context context = new Context())
+        {
+            context.Send(Init);
+            context.Send(Publish);
+            context.Send(Retract);
+            for (int i = 1; i <= 1024; i++)
+            {
+                string operation = i.ToString("x8", System.Globalization.CultureInfo.InvariantCulture) + Operation.Substring(8);
+                string digest = i.ToString("x64", System.Globalization.CultureInfo.InvariantCulture);
+                context.Send(Publish.Replace(Operation, operation).Replace(Digest, digest));
+                context.Send(Retract.Replace(Operation, operation).Replace(Digest, digest));
+            }
+            context.Send(Publish);
+            context.CurrentForm.TestAllowOnce();
+            Assert.Equal(Decision("allow_once", Operation, Digest), context.Lines.Last());
+        }
+    }
+
     private static WireCommand Parse(string line)
     {
         return ProtocolSchema.Parse(Encoding.UTF8.GetBytes(line));

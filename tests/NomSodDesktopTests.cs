@@ -19,10 +19,10 @@ public class NomSodDesktopTests
     /// <summary>
     /// The file as the client's SaveConfig writes it for a paired PC.
     /// </summary>
-    private void SavePairedConfig()
+    private void SavePairedConfig(string profileName = "Demo")
     {
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
-        File.WriteAllText(ConfigFile, "{\n  \"hubUrl\": \"wss://hub.example\",\n  \"profileSlug\": \"demo\",\n  \"profileName\": \"Demo\",\n  \"deviceId\": \"" + Environment.MachineName + "\",\n  \"deviceName\": \"" + Environment.MachineName + "\",\n  \"isPaired\": true,\n  \"autoConnect\": true\n}");
+        File.WriteAllText(ConfigFile, "{\n  \"hubUrl\": \"wss://hub.example\",\n  \"profileSlug\": \"demo\",\n  \"profileName\": \"" + profileName + "\",\n  \"deviceId\": \"" + Environment.MachineName + "\",\n  \"deviceName\": \"" + Environment.MachineName + "\",\n  \"isPaired\": true,\n  \"autoConnect\": true\n}");
     }
 
     private static IEnumerable<Control> AllControls(Control parent)
@@ -47,6 +47,12 @@ public class NomSodDesktopTests
             Assert.Contains("🟢 Paired & Online (hub.example)", texts);
             Assert.Contains("Profile: Demo", texts);
             Assert.Contains("🔗 Link this PC to a Profile (Enter Token)", AllControls(form).Where(control => !control.Visible).Select(control => control.Text));
+        }
+        // A name longer than the tray tooltip takes still starts the client.
+        SavePairedConfig(new string('n', 60));
+        using (MainForm form = new MainForm())
+        {
+            Assert.Contains("Profile: " + new string('n', 60), AllControls(form).Select(control => control.Text));
         }
     }
 

@@ -304,6 +304,8 @@ namespace SybeTix.ConfirmationUi.Win32 {
                 _actionsByOperation.Remove(operationId);
                 _actionsByDigest.Remove(proposalSha256);
                 FenceUserInterface(byOperation);
+                // No longer pending, so it leaves the fenced set; its ids stay barred while retired.
+                _fencedUiOperations.Remove(operationId);
                 Retire(byOperation);
                 WritePair("retracted", operationId, proposalSha256);
                 ShowNextAction();

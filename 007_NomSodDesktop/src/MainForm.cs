@@ -195,9 +195,11 @@ namespace NomSodDesktop
             trayMenu.Items.Add(new ToolStripSeparator());
             trayMenu.Items.Add("❌ Exit NomSod", null, (s, e) => ExitApp());
 
+            // NotifyIcon.Text takes at most 63 characters, so a long profile name is cut to fit.
+            string trayText = "NomSod (นมสด 🐱) - " + (isPaired ? currentProfileName : "Unpaired");
             trayIcon = new NotifyIcon
             {
-                Text = "NomSod (นมสด 🐱) - " + (isPaired ? currentProfileName : "Unpaired"),
+                Text = trayText.Length > 63 ? trayText.Substring(0, 63) : trayText,
                 Icon = this.Icon,
                 ContextMenuStrip = trayMenu,
                 Visible = true
@@ -215,7 +217,7 @@ namespace NomSodDesktop
 
         /// <summary>
         /// Only a user close (title bar X, Alt+F4) is turned into hide-to-tray. Shutdown,
-        /// Application.Exit and Task Manager closes pass through.
+        /// Application.Exit and Task Manager closes pass through and end the bridge.
         /// </summary>
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
@@ -224,6 +226,10 @@ namespace NomSodDesktop
                 e.Cancel = true; // Do not terminate! Only hide.
                 this.Hide();
                 trayIcon.ShowBalloonTip(3000, "NomSod 🐱", "NomSod is active in the background.", ToolTipIcon.Info);
+            }
+            else
+            {
+                try { if (nodeProcess != null && !nodeProcess.HasExited) nodeProcess.Kill(); } catch {}
             }
         }
 
@@ -244,7 +250,7 @@ namespace NomSodDesktop
             {
                 string serverEntry = Path.Combine(appDir, "dist", "src", "http-sse-main.js");
                 // Prefers the HTTP/SSE entry point and falls back to index.js. If neither exists
-                // no bridge starts and nothing is reported.
+                // no bridge starts and nothing is reported; a failed start is shown on the tray.
                 if (!File.Exists(serverEntry)) serverEntry = Path.Combine(appDir, "dist", "src", "index.js");
                 if (File.Exists(serverEntry))
                 {
@@ -260,7 +266,10 @@ namespace NomSodDesktop
                     nodeProcess = Process.Start(psi);
                 }
             }
-            catch {}
+            catch (Exception e)
+            {
+                trayIcon.ShowBalloonTip(5000, "NomSod 🐱", "The background bridge did not start: " + e.Message, ToolTipIcon.Error);
+            }
         }
 
         private void UpdateUIState()
@@ -280,8 +289,9 @@ namespace NomSodDesktop
                 btnWebHub.ForeColor = isPaired ? Color.White : Color.FromArgb(248, 250, 252);
                 btnUnlink.Enabled = isPaired;
                 btnRename.Enabled = isPaired;
+                string trayText = "NomSod (นมสด 🐱) - " + (isPaired ? currentProfileName : "Unpaired");
                 if (trayIcon != null)
-                    trayIcon.Text = "NomSod (นมสด 🐱) - " + (isPaired ? currentProfileName : "Unpaired");
+                    trayIcon.Text = trayText.Length > 63 ? trayText.Substring(0, 63) : trayText;
             }));
         }
 
@@ -421,9 +431,8 @@ namespace NomSodDesktop
 
             try
             {
-                // The token and machine name are concatenated directly into the JSON, so any quote
-                // or backslash they contain changes the body's structure.
-                string json = "{\"token\":\"" + token.Trim() + "\",\"deviceId\":\"" + currentMachineName + "\",\"deviceName\":\"" + currentMachineName + "\"}";
+                // Quotes and backslashes in the token are escaped so the body stays one JSON object.
+                string json = "{\"token\":\"" + token.Trim().Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\"deviceId\":\"" + currentMachineName + "\",\"deviceName\":\"" + currentMachineName + "\"}";
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(json);
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(hubUrl + "/api/pair-by-token");
                 req.Method = "POST";
@@ -569,15 +578,14 @@ namespace NomSodDesktop
         private void PromptRenameProfile()
         {
             string input = Microsoft.VisualBasic.Interaction.InputBox("Enter new name for profile:", "Rename Profile ✏️", currentProfileName, -1, -1);
-            // The trimmed name is applied locally even if the hub request fails, because the catch
-            // is empty. The next poll then restores the server's name if the rename did not reach
-            // it.
+            // The trimmed name is applied locally once the hub has taken it; a failure is shown and
+            // the old name stays.
             if (!string.IsNullOrEmpty(input) && input.Trim() != currentProfileName)
             {
-                currentProfileName = input.Trim();
+                string newName = input.Trim();
                 try
                 {
-                    string json = "{\"name\":\"" + currentProfileName + "\"}";
+                    string json = "{\"name\":\"" + newName.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}";
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(json);
                     // No timeout is set, so this call uses the default HttpWebRequest timeout
                     // while blocking the UI thread.
@@ -585,8 +593,13 @@ namespace NomSodDesktop
                     req.Method = "POST"; req.ContentType = "application/json"; req.ContentLength = data.Length;
                     using (Stream stream = req.GetRequestStream()) stream.Write(data, 0, data.Length);
                     using (HttpWebResponse res = (HttpWebResponse)req.GetResponse()) { }
+                    currentProfileName = newName;
                 }
-                catch {}
+                catch (Exception e)
+                {
+                    MessageBox.Show("Rename failed: " + e.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
                 SaveConfig();
                 UpdateUIState();
                 MessageBox.Show("Profile name updated to: " + currentProfileName, "NomSod", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -594,8 +607,8 @@ namespace NomSodDesktop
         }
 
         /// <summary>
-        /// Local state becomes unpaired even when the unlink request fails. The slug is kept, so
-        /// the poller keeps checking that profile.
+        /// Local state becomes unpaired only once the hub has taken the unlink; a failure is shown
+        /// and the pairing stays. The slug is kept, so the poller keeps checking that profile.
         /// </summary>
         private void UnlinkCurrentDevice()
         {
@@ -605,9 +618,14 @@ namespace NomSodDesktop
                 {
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(hubUrl + "/api/profiles/" + Uri.EscapeDataString(currentProfileSlug) + "/unlink");
                     req.Method = "POST";
+                    req.ContentLength = 0;
                     using (HttpWebResponse res = (HttpWebResponse)req.GetResponse()) { }
                 }
-                catch {}
+                catch (Exception e)
+                {
+                    MessageBox.Show("Unlink failed: " + e.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
                 // Only isPaired is reset; the profile name and slug are kept in the saved file.
                 isPaired = false;
                 SaveConfig();
