@@ -195,17 +195,32 @@ namespace NomSodDesktop
             trayMenu.Items.Add(new ToolStripSeparator());
             trayMenu.Items.Add("❌ Exit NomSod", null, (s, e) => ExitApp());
 
-            // NotifyIcon.Text takes at most 63 characters, so a long profile name is cut to fit.
-            string trayText = "NomSod (นมสด 🐱) - " + (isPaired ? currentProfileName : "Unpaired");
             trayIcon = new NotifyIcon
             {
-                Text = trayText.Length > 63 ? trayText.Substring(0, 63) : trayText,
+                Text = TrayText(),
                 Icon = this.Icon,
                 ContextMenuStrip = trayMenu,
                 Visible = true
             };
 
             trayIcon.DoubleClick += (s, e) => ShowForm(); // Double-click reopens window
+        }
+
+        /// <summary>
+        /// NotifyIcon.Text takes at most 63 characters, so a long profile name is cut to fit.
+        /// </summary>
+        private string TrayText()
+        {
+            string text = "NomSod (นมสด 🐱) - " + (isPaired ? currentProfileName : "Unpaired");
+            return text.Length > 63 ? text.Substring(0, 63) : text;
+        }
+
+        /// <summary>
+        /// Quotes and backslashes escaped, so a value written between quotes stays one JSON string.
+        /// </summary>
+        private static string JsonEscape(string value)
+        {
+            return value.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
 
         private void ShowForm()
@@ -289,9 +304,8 @@ namespace NomSodDesktop
                 btnWebHub.ForeColor = isPaired ? Color.White : Color.FromArgb(248, 250, 252);
                 btnUnlink.Enabled = isPaired;
                 btnRename.Enabled = isPaired;
-                string trayText = "NomSod (นมสด 🐱) - " + (isPaired ? currentProfileName : "Unpaired");
                 if (trayIcon != null)
-                    trayIcon.Text = trayText.Length > 63 ? trayText.Substring(0, 63) : trayText;
+                    trayIcon.Text = TrayText();
             }));
         }
 
@@ -431,8 +445,7 @@ namespace NomSodDesktop
 
             try
             {
-                // Quotes and backslashes in the token are escaped so the body stays one JSON object.
-                string json = "{\"token\":\"" + token.Trim().Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\"deviceId\":\"" + currentMachineName + "\",\"deviceName\":\"" + currentMachineName + "\"}";
+                string json = "{\"token\":\"" + JsonEscape(token.Trim()) + "\",\"deviceId\":\"" + currentMachineName + "\",\"deviceName\":\"" + currentMachineName + "\"}";
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(json);
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(hubUrl + "/api/pair-by-token");
                 req.Method = "POST";
@@ -585,7 +598,7 @@ namespace NomSodDesktop
                 string newName = input.Trim();
                 try
                 {
-                    string json = "{\"name\":\"" + newName.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"}";
+                    string json = "{\"name\":\"" + JsonEscape(newName) + "\"}";
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(json);
                     // No timeout is set, so this call uses the default HttpWebRequest timeout
                     // while blocking the UI thread.
