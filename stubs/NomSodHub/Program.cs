@@ -73,7 +73,7 @@ namespace NomSodHub
                 catch (ObjectDisposedException)
                 {
                     // Mono's listener has already answered this request itself: a POST with no
-                    // Content-Length (the client's unlink) gets 411, though it is still handled.
+                    // Content-Length gets 411, though it is still handled.
                 }
             }
         }
